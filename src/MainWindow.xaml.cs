@@ -405,7 +405,7 @@ namespace MiaoQianAppleMaster
             catch (Exception ex)
             {
                 StatusText.Text = "签名失败，未生成最终 IPA";
-                MessageBox.Show(this, "签名失败：" + ex.Message, "查看描述文件", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(this, "签名失败：" + ex.Message, "秒签苹果大师", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

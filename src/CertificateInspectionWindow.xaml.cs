@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace MiaoQianAppleMaster
+{
+    public partial class CertificateInspectionWindow : Window
+    {
+        public CertificateInspectionWindow(Options.CertificateInfo info)
+        {
+            InitializeComponent();
+            DataContext = info;
+        }
+    }
+}
