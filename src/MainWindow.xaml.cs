@@ -102,7 +102,8 @@ namespace MiaoQianAppleMaster
         private async void Window_Drop(object sender, DragEventArgs e)
         {
             string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
-            if (files != null && files.Length > 0 && IsIpa(files[0]))
+            // A drop is ignored while a load, an inspection or a signing run is in progress.
+            if (!_isBusy && files != null && files.Length > 0 && IsIpa(files[0]))
             {
                 await LoadIpaAsync(files[0]);
             }
@@ -348,8 +349,7 @@ namespace MiaoQianAppleMaster
                 // "My_App-已签名.ipa".
                 string outputPath = Path.Combine(outputDirectory, SafeFileName(AppNameBox.Text.Trim()) + "-已签名.ipa");
 
-                // The profile check is started here and signing right after, without waiting in
-                // between, so both run at the same time.
+                // The profile check is started here and must pass before signing starts.
                 Task profileCheck = Options.PackageBuilder.EnsureUsableProfileAsync(new Options.SigningOptions
                 {
                     IpaPath = _ipaPath,
@@ -385,18 +385,10 @@ namespace MiaoQianAppleMaster
                     this.Dispatcher.BeginInvoke(new Action(delegate { StatusText.Text = line; }));
                 };
 
+                // A failed profile check reaches the outer catch and marks the run as failed.
+                await profileCheck;
+
                 Task signing = Options.PackageSigner.SignAsync(request, reportStatus);
-
-                // Faults from the profile check end here. Only a failure of signing reaches the
-                // outer catch and marks the run as failed.
-                try
-                {
-                    await profileCheck;
-                }
-                catch
-                {
-                }
-
                 await signing;
 
                 StatusText.Text = "签名完成：" + outputPath;
