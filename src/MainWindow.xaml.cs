@@ -16,7 +16,7 @@ namespace MiaoQianAppleMaster
         private string _p12Path;
         private string _profilePath;
         private bool _isBusy;
-        private readonly List<Core> _dynamicLibraries = new List<Core>();
+        private readonly List<DylibEntry> _dynamicLibraries = new List<DylibEntry>();
         private readonly List<string> _removedDynamicLibraryLinks = new List<string>();
 
         public MainWindow()
@@ -163,15 +163,15 @@ namespace MiaoQianAppleMaster
                 DylibList.Items.Clear();
                 foreach (string path2 in metadata.ExistingDynamicLibraries)
                 {
-                    Core item = new Core { FileName = path2, IsUserAdded = false };
+                    DylibEntry item = new DylibEntry { FileName = path2, IsUserAdded = false };
                     _dynamicLibraries.Add(item);
                     DylibList.Items.Add(item);
                 }
                 if (metadata.ExistingDynamicLibraries.Count == 0)
                 {
-                    // The placeholder is a disabled ListBoxItem rather than a Core. The "is Core"
-                    // checks never treat it as a library, and it never reaches the signing
-                    // request.
+                    // The placeholder is a disabled ListBoxItem rather than a DylibEntry. The
+                    // "is DylibEntry" checks never treat it as a library, and it never reaches the
+                    // signing request.
                     ListBoxItem empty = new ListBoxItem();
                     empty.Content = "当前 IPA 没有检测到动态库";
                     empty.IsEnabled = false;
@@ -246,13 +246,13 @@ namespace MiaoQianAppleMaster
             // collide there, so the duplicate is rejected. The comparison is ordinal, so case
             // matters.
             string name = "@executable_path/Frameworks/" + Path.GetFileName(dialog.FileName);
-            if (_dynamicLibraries.Any(delegate(Core item) { return string.Equals(item.FileName, name, StringComparison.Ordinal); }))
+            if (_dynamicLibraries.Any(delegate(DylibEntry item) { return string.Equals(item.FileName, name, StringComparison.Ordinal); }))
             {
                 MessageBox.Show(this, "已经添加相同文件名的动态库：" + name, "秒签苹果大师", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
-            Core entry = new Core
+            DylibEntry entry = new DylibEntry
             {
                 FileName = name,
                 FullPath = dialog.FileName,
@@ -266,7 +266,7 @@ namespace MiaoQianAppleMaster
 
         private void RemoveDylib_Click(object sender, RoutedEventArgs e)
         {
-            Core selected = DylibList.SelectedItem as Core;
+            DylibEntry selected = DylibList.SelectedItem as DylibEntry;
             if (selected == null)
             {
                 return;
@@ -293,7 +293,7 @@ namespace MiaoQianAppleMaster
         private void DylibList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Remove stays disabled while busy, even when the selection changes.
-            RemoveDylibButton.IsEnabled = !_isBusy && DylibList.SelectedItem is Core;
+            RemoveDylibButton.IsEnabled = !_isBusy && DylibList.SelectedItem is DylibEntry;
         }
 
         private async void InspectCertificate_Click(object sender, RoutedEventArgs e)
@@ -374,7 +374,7 @@ namespace MiaoQianAppleMaster
                     DisplayName = AppNameBox.Text.Trim(),
                     Version = VersionBox.Text.Trim(),
                     BundleIdentifier = BundleIdBox.Text.Trim(),
-                    AdditionalDynamicLibraries = _dynamicLibraries.Where(delegate(Core item) { return item.IsUserAdded; }).Select(delegate(Core item) { return item.FullPath; }).ToList(),
+                    AdditionalDynamicLibraries = _dynamicLibraries.Where(delegate(DylibEntry item) { return item.IsUserAdded; }).Select(delegate(DylibEntry item) { return item.FullPath; }).ToList(),
                     RemovedDynamicLibraries = new List<string>(_removedDynamicLibraryLinks)
                 };
 
@@ -445,7 +445,7 @@ namespace MiaoQianAppleMaster
             ChooseIpaButton.IsEnabled = !busy;
             InspectButton.IsEnabled = !busy && !string.IsNullOrEmpty(_ipaPath) && File.Exists(_ipaPath);
             AddDylibButton.IsEnabled = !busy && !string.IsNullOrEmpty(_ipaPath) && File.Exists(_ipaPath);
-            RemoveDylibButton.IsEnabled = !busy && (DylibList.SelectedItem is Core);
+            RemoveDylibButton.IsEnabled = !busy && (DylibList.SelectedItem is DylibEntry);
             Cursor = busy ? Cursors.Wait : Cursors.Arrow;
             if (!string.IsNullOrEmpty(message))
             {
@@ -467,7 +467,7 @@ namespace MiaoQianAppleMaster
         /// FileName is the load path shown in the list and used for duplicate checks and removal.
         /// FullPath is set only for user-added entries. ToString supplies the list text.
         /// </summary>
-        private sealed class Core
+        private sealed class DylibEntry
         {
             public string FileName;
             public string FullPath;
