@@ -163,7 +163,7 @@ namespace MiaoQianAppleMaster
                 DylibList.Items.Clear();
                 foreach (string path2 in metadata.ExistingDynamicLibraries)
                 {
-                    DylibEntry item = new DylibEntry { FileName = path2, IsUserAdded = false };
+                    DylibEntry item = new DylibEntry { LoadPath = path2, IsUserAdded = false };
                     _dynamicLibraries.Add(item);
                     DylibList.Items.Add(item);
                 }
@@ -246,7 +246,7 @@ namespace MiaoQianAppleMaster
             // collide there, so the duplicate is rejected. The comparison is ordinal, so case
             // matters.
             string name = "@executable_path/Frameworks/" + Path.GetFileName(dialog.FileName);
-            if (_dynamicLibraries.Any(delegate(DylibEntry item) { return string.Equals(item.FileName, name, StringComparison.Ordinal); }))
+            if (_dynamicLibraries.Any(delegate(DylibEntry item) { return string.Equals(item.LoadPath, name, StringComparison.Ordinal); }))
             {
                 MessageBox.Show(this, "已经添加相同文件名的动态库：" + name, "秒签苹果大师", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -254,7 +254,7 @@ namespace MiaoQianAppleMaster
 
             DylibEntry entry = new DylibEntry
             {
-                FileName = name,
+                LoadPath = name,
                 FullPath = dialog.FileName,
                 IsUserAdded = true
             };
@@ -272,7 +272,7 @@ namespace MiaoQianAppleMaster
                 return;
             }
 
-            MessageBoxResult result = MessageBox.Show(this, "确定移除这个动态库？\n" + selected.FileName, "秒签苹果大师", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            MessageBoxResult result = MessageBox.Show(this, "确定移除这个动态库？\n" + selected.LoadPath, "秒签苹果大师", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (result != MessageBoxResult.Yes)
             {
                 return;
@@ -280,9 +280,9 @@ namespace MiaoQianAppleMaster
 
             // Only libraries from the original IPA are recorded for removal; a user-added one is
             // simply dropped. The Contains check keeps the removal list free of duplicates.
-            if (!selected.IsUserAdded && !_removedDynamicLibraryLinks.Contains(selected.FileName))
+            if (!selected.IsUserAdded && !_removedDynamicLibraryLinks.Contains(selected.LoadPath))
             {
-                _removedDynamicLibraryLinks.Add(selected.FileName);
+                _removedDynamicLibraryLinks.Add(selected.LoadPath);
             }
             _dynamicLibraries.Remove(selected);
             DylibList.Items.Remove(selected);
@@ -464,15 +464,15 @@ namespace MiaoQianAppleMaster
         }
 
         /// <summary>
-        /// FileName is the load path shown in the list and used for duplicate checks and removal.
+        /// LoadPath is shown in the list and used for duplicate checks and removal.
         /// FullPath is set only for user-added entries. ToString supplies the list text.
         /// </summary>
         private sealed class DylibEntry
         {
-            public string FileName;
+            public string LoadPath;
             public string FullPath;
             public bool IsUserAdded;
-            public override string ToString() { return FileName + (IsUserAdded ? "（新增）" : "（原有）"); }
+            public override string ToString() { return LoadPath + (IsUserAdded ? "（新增）" : "（原有）"); }
         }
     }
 }
