@@ -66,16 +66,16 @@ namespace MiaoQianAppleMaster
 
             try
             {
-                Options.StoredCredentials demand = Options.CredentialVault.Save(
+                Options.StoredCredentials stored = Options.CredentialVault.Save(
                     _p12Path,
                     PasswordBox.Password,
                     _profilePath);
                 // The paths returned by Save replace the selected ones, so signing and the next
                 // restore use the same files.
-                _p12Path = demand.P12Path;
-                _profilePath = demand.ProfilePath;
-                P12Box.Text = demand.P12Path;
-                ProfileBox.Text = demand.ProfilePath;
+                _p12Path = stored.P12Path;
+                _profilePath = stored.ProfilePath;
+                P12Box.Text = stored.P12Path;
+                ProfileBox.Text = stored.ProfilePath;
             }
             catch
             {
@@ -161,9 +161,9 @@ namespace MiaoQianAppleMaster
                 _dynamicLibraries.Clear();
                 _removedDynamicLibraryLinks.Clear();
                 DylibList.Items.Clear();
-                foreach (string path2 in metadata.ExistingDynamicLibraries)
+                foreach (string library in metadata.ExistingDynamicLibraries)
                 {
-                    DylibEntry item = new DylibEntry { LoadPath = path2, IsUserAdded = false };
+                    DylibEntry item = new DylibEntry { LoadPath = library, IsUserAdded = false };
                     _dynamicLibraries.Add(item);
                     DylibList.Items.Add(item);
                 }
