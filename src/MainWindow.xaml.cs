@@ -388,8 +388,7 @@ namespace MiaoQianAppleMaster
                 // A failed profile check reaches the outer catch and marks the run as failed.
                 await profileCheck;
 
-                Task signing = Options.PackageSigner.SignAsync(request, reportStatus);
-                await signing;
+                await Options.PackageSigner.SignAsync(request, reportStatus);
 
                 StatusText.Text = "签名完成：" + outputPath;
                 MessageBox.Show(this, "签名完成。\n\n输出文件：\n" + outputPath, "秒签苹果大师", MessageBoxButton.OK, MessageBoxImage.Information);
